@@ -228,6 +228,10 @@ namespace Talrotro.YayControl.Catalog2D
             }
 
             CatalogItem item = _items[index];
+            if (index <= SelectedIndex)
+            {
+                _itemController.SetSelectedIndex(-1);
+            }
             _items.RemoveAt(index);
             _itemMap.Remove(id);
 
@@ -263,6 +267,10 @@ namespace Talrotro.YayControl.Catalog2D
                         SelectedItemChanged(this, EventArgs.Empty);
                     }
                 }
+            }
+            else if (index < SelectedIndex)
+            {
+                newSelectedIndex = SelectedIndex - 1;
             }
 
             _itemController.SetSelectedIndex(newSelectedIndex);
@@ -381,8 +389,7 @@ namespace Talrotro.YayControl.Catalog2D
             int newSelectedIndex = _itemController.HandleKeyDown(key);
             if (newSelectedIndex != SelectedIndex)
             {
-                SelectedIndex = newSelectedIndex;
-                _itemController.SetSelectedIndex(newSelectedIndex);
+                SelectItem(GetItemAt(newSelectedIndex));
             }
         }
 
@@ -750,7 +757,7 @@ namespace Talrotro.YayControl.Catalog2D
             {
                 SelectedIndex = -1;
                 SelectItem(item);
-                _itemController.SetSelectedIndex(index);
+                SetSelectedIndex(index);
             }
 
             InvalidateScroll();
@@ -758,6 +765,7 @@ namespace Talrotro.YayControl.Catalog2D
 
         public void PermuteItems(List<int> id_perm)
         {
+            _itemController.SetSelectedIndex(-1);
             _items.Sort((item1, item2) =>
             {
                 // Relates ID order to things already displayed:
@@ -782,7 +790,7 @@ namespace Talrotro.YayControl.Catalog2D
             });
 
             // record newly selected index upon permutation
-            SelectedIndex = _items.IndexOf(SelectedItem as CatalogItem);
+            SetSelectedIndex(_items.IndexOf(SelectedItem as CatalogItem));
 
             InvalidateScroll();
         }
@@ -1157,6 +1165,17 @@ namespace Talrotro.YayControl.Catalog2D
         public void FireSelectedItemChangedIfNecessary()
         {
             _ctrlDelegate.FireSelectedItemChangedIfNecessary();
+        }
+
+        public void SelectItemNoEvent(ACatalogItem item)
+        {
+            SelectedItem = item;
+            SetSelectedIndex(IndexOf(item));
+        }
+
+        public void SelectFirstItemNoEvent()
+        {
+            SelectItemNoEvent(GetItemAt(0));
         }
 
         private TitleItem CreateTitleItem()

@@ -459,7 +459,14 @@ namespace Talrotro.YayControl.Catalog2D
         {
 	        _itemsPerRow   = Math.Max(1, (int)(_viewportWidth / TileWidth));
             _rowsPerPage   = Math.Max(1, (int)(_viewportHeight / TileHeight));
-	        TileHorzStep = TileHorzStepMin + (_viewportWidth / TileWidth - _itemsPerRow) / (_itemsPerRow - 1); 
+            if (_itemsPerRow > 1)
+            {
+	            TileHorzStep = TileHorzStepMin + (_viewportWidth / TileWidth - _itemsPerRow) / (_itemsPerRow - 1); 
+            }
+            else
+            {
+                TileHorzStep = TileHorzStepMin;
+            }
         }
 
 	    private void ScrollToSelectedIndex()

@@ -160,6 +160,7 @@ namespace Talrotro.YayControl.Catalog3D
             int index = _items.FindIndex(iitem => iitem.Id == id);
             if (index < 0) return;
             CatalogItem item = _items[index];
+            if (index <= SelectedIndex) _itemController.SetSelectedIndex(-1);
             _items.RemoveAt(index);
             _itemMap.Remove(id);
             PART_Tiles.Children.Remove(item.Model);
@@ -176,6 +177,10 @@ namespace Talrotro.YayControl.Catalog3D
                     EventHandler h = SelectedItemChanged;
                     if (h != null) h(this, EventArgs.Empty);
                 }
+            }
+            else if (index < SelectedIndex)
+            {
+                newSelectedIndex = SelectedIndex - 1;
             }
             _itemController.SetSelectedIndex(newSelectedIndex);
         }
@@ -239,8 +244,7 @@ namespace Talrotro.YayControl.Catalog3D
             int newindex = _itemController.HandleKeyDown(key);
             if (newindex != SelectedIndex)
             {
-                SelectedIndex = newindex;
-                _itemController.SetSelectedIndex(newindex);
+                SelectItem(GetItemAt(newindex));
             }
         }
 
@@ -614,13 +618,14 @@ namespace Talrotro.YayControl.Catalog3D
             {
 		        SelectedIndex = -1;
 		        SelectItem(citem);
-		        _itemController.SetSelectedIndex(index);
+		        SetSelectedIndex(index);
 	        }
 
 	        InvalidateScroll();
         }
         public void PermuteItems(List<int> id_perm) 
         {
+            _itemController.SetSelectedIndex(-1);
             _items.Sort((item1, item2) =>
             {
                 int i1 = id_perm.IndexOf(item1.Id);
@@ -631,7 +636,7 @@ namespace Talrotro.YayControl.Catalog3D
                 return i1 - i2;
             });
 
-	        SelectedIndex = _items.IndexOf(SelectedItem as CatalogItem);
+	        SetSelectedIndex(_items.IndexOf(SelectedItem as CatalogItem));
 	        InvalidateScroll();
         }
         public void AppendItem(ACatalogItem aitem, ImageSource initialImage) {
@@ -1101,6 +1106,15 @@ namespace Talrotro.YayControl.Catalog3D
         public void FireSelectedItemChangedIfNecessary()
         {
             _ctrlDelegate.FireSelectedItemChangedIfNecessary();
+        }
+        public void SelectItemNoEvent(ACatalogItem item)
+        {
+            SelectedItem = item;
+            SetSelectedIndex(IndexOf(item));
+        }
+        public void SelectFirstItemNoEvent()
+        {
+            SelectItemNoEvent(GetItemAt(0));
         }
 
         private TitleItem CreateTitleItem()

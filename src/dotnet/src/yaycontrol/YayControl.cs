@@ -95,6 +95,7 @@ namespace Talrotro.YayControl
 					else 
 					{
 						_internalController.SelectedItem = value;
+						SetValue(SelectedItemProperty, value);
 						SelectedIndex = index;
 					}
 				}
@@ -214,7 +215,7 @@ namespace Talrotro.YayControl
 					newController.ShowTitles = _internalController.ShowTitles;
 					newController.SetSelectedIndex(SelectedIndex);
 
-					if (_internalController.ViewMode == CatalogViewMode.Carousel)
+					if (_internalController.ViewMode == ViewMode.CAROUSEL)
 					{
 						newController.SetCarouselMode();
 					}
@@ -232,6 +233,7 @@ namespace Talrotro.YayControl
 				_internalController.PropertyChanged += _internalController_PropertyChanged;		
 
 				_internalController.SetSelectedIndex(SelectedIndex);
+				SelectItemNoEvent(_internalController.GetItemAt(SelectedIndex));
 
 				zeViewport_SizeChanged(this, null);
 			}
@@ -296,7 +298,7 @@ namespace Talrotro.YayControl
 			set
 			{
 				_internalController.ShowTitles = value;
-				if (_internalController.ViewMode == CatalogViewMode.Carousel)
+				if (_internalController.ViewMode == ViewMode.CAROUSEL)
 				{
 					zeTitle.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
 				}
@@ -336,11 +338,15 @@ namespace Talrotro.YayControl
 			if (SelectedItem != null && SelectedItem.Id == id)
 			{
 				// Force the catalog control to realize that the selection has changed
-				index = SelectedIndex;
+				index = _internalController.IndexOf(_internalController.SelectedItem);
 				SelectedIndex = -1;
 				SelectedIndex = index;
-                InvalidateScroll();
 			}
+			else
+			{
+				SelectedIndex = _internalController.IndexOf(SelectedItem);
+			}
+            InvalidateScroll();
 		}
 
 		// Removes all items in the catalog
@@ -436,6 +442,7 @@ namespace Talrotro.YayControl
 		public void PermuteItems(List<int> id_perm)
 		{
 			_internalController.PermuteItems(id_perm);
+			SelectedIndex = _internalController.IndexOf(SelectedItem);
 		}
 
 		public void AppendItem(ACatalogItem aitem, ImageSource initialImage)
@@ -495,5 +502,15 @@ namespace Talrotro.YayControl
 					handler(this, EventArgs.Empty);
 			}
         }
+
+		public void MakeTitle(ACatalogItem item, Action onReady)
+		{
+			((ICatalogItemControllerDelegate)_internalController).MakeTitle(item, onReady);
+		}
+
+		public void ReleaseTitle(ACatalogItem item)
+		{
+			((ICatalogItemControllerDelegate)_internalController).ReleaseTitle(item);
+		}
     }
 }
