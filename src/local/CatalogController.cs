@@ -273,7 +273,7 @@ namespace Talrotro.YayControl.Catalog2D
                 newSelectedIndex = SelectedIndex - 1;
             }
 
-            _itemController.SetSelectedIndex(newSelectedIndex);
+            SetSelectedIndex(newSelectedIndex);
         }
 
         public void RemoveAllItems()
@@ -304,6 +304,7 @@ namespace Talrotro.YayControl.Catalog2D
         public void SetOrdering(int[] ids)
         {
             int subscript = 0;
+            _itemController.SetSelectedIndex(-1);
             foreach (int id in ids)
             {
                 int positionOfId = _items.FindIndex(item => item.Id == id);
@@ -318,7 +319,7 @@ namespace Talrotro.YayControl.Catalog2D
                 int newSelectedIndex = _items.IndexOf(SelectedItem as CatalogItem);
                 if (newSelectedIndex != SelectedIndex)
                 {
-                    SelectedIndex = newSelectedIndex;
+                    SetSelectedIndex(newSelectedIndex);
                 }
                 else
                 {
@@ -766,6 +767,7 @@ namespace Talrotro.YayControl.Catalog2D
         public void PermuteItems(List<int> id_perm)
         {
             _itemController.SetSelectedIndex(-1);
+            var order = new List<CatalogItem>(_items);
             _items.Sort((item1, item2) =>
             {
                 // Relates ID order to things already displayed:
@@ -774,7 +776,7 @@ namespace Talrotro.YayControl.Catalog2D
                 if (index_priority1 == -1 && index_priority2 == -1)
                 {
                     // Preserve the current relative order.
-                    return (_items.IndexOf(item1) - _items.IndexOf(item2));
+                    return (order.IndexOf(item1) - order.IndexOf(item2));
                 }
                 // This item's ID was not found in the permutation action:
                 if (index_priority1 == -1)
@@ -915,7 +917,7 @@ namespace Talrotro.YayControl.Catalog2D
             }
             else
             {
-                if (ratio < 1.2)
+                if (1 / ratio < 1.2)
                 {
                     return new ScaleTransform(ratio / 1.3, 0.7692307692307692);
                 }
@@ -1029,6 +1031,7 @@ namespace Talrotro.YayControl.Catalog2D
             item.BackGeometry = backVisual;
 
             item.ResetTransforms();
+            item.LinkedTransforms.Clear();
 
             TransformGroup zoomGroup = item.ZoomGroup;
             TransformGroup closeButtonGroup = item.CloseButtonGroup;

@@ -299,7 +299,7 @@ namespace Talrotro.YayControl.Catalog2D
  
         public bool HandleMouseDoubleClick(CatalogItem overItem, Point pt)
         {
-             if (overItem == _items[_selectedIndex])
+             if (_selectedIndex >= 0 && overItem == _items[_selectedIndex])
             {
 		        _isPulsing = true;
                 InvalidateLayout();
@@ -582,7 +582,7 @@ namespace Talrotro.YayControl.Catalog2D
 
                     if (_isViewportSizeInvalidate || _isZooming || _isFirst)
                     {
-                        AnimateScale(item, scaleWidth, scaleHeight, animTime);
+                        AnimateScale(item, scale, scale, animTime);
                     }
 
                     hasHitMinimumIndex = false;

@@ -214,6 +214,7 @@ namespace Talrotro.YayControl.Catalog2D
 
             if (scale < _scale)
             {
+                _scale = scale;
                 EnsureImagesFast();
             }
 
@@ -253,6 +254,10 @@ namespace Talrotro.YayControl.Catalog2D
         public bool HandleMouseDoubleClick(CatalogItem overItem, Point pt)
         {
             HandleMouseClick(overItem, pt);
+            if (overItem == null)
+            {
+                return false;
+            }
 
             double origVal = overItem.Translation.Y;
             DoubleAnimation da = new DoubleAnimation(origVal, origVal - 0.2, TimeSpan.FromMilliseconds(50));
@@ -375,6 +380,7 @@ namespace Talrotro.YayControl.Catalog2D
         }
         private void SetYRot(CatalogItem item, double value)
         {
+            item.Squish.BeginAnimation(ScaleTransform.ScaleXProperty, null);
             item.Squish.ScaleX = value == 0 ? 1 : NEIGHBOR_SQUISH;
             item.Rotation.Angle = 0;
         }

@@ -108,7 +108,7 @@ namespace Talrotro.YayControl.Catalog3D
             bool showTitles)
         {
             SelectedIndex = -1;
-            _itemController = new CarouselItemController(_items, this, dispatcher, true);
+            _itemController = new CarouselItemController(_items, this, dispatcher, showTitles);
             CreateTransparentMaterial();
             CreateHighlightModel();
             CreateBlueBackModel();
@@ -117,7 +117,7 @@ namespace Talrotro.YayControl.Catalog3D
             _ctrlDelegate = ctrlDelegate;
             Dispatcher = dispatcher;
             _viewWidth = viewBack.ActualWidth;
-            _viewHeight = viewBack.ActualWidth;
+            _viewHeight = viewBack.ActualHeight;
             PART_Tiles = partTiles;
             PART_Tiles.Transform = new ScaleTransform3D();
             _titleTemplate = titleTemplate;
@@ -182,7 +182,7 @@ namespace Talrotro.YayControl.Catalog3D
             {
                 newSelectedIndex = SelectedIndex - 1;
             }
-            _itemController.SetSelectedIndex(newSelectedIndex);
+            SetSelectedIndex(newSelectedIndex);
         }
 
         public void RemoveAllItems()
@@ -203,6 +203,7 @@ namespace Talrotro.YayControl.Catalog3D
         public void SetOrdering(int[] ids)
         {
             int newindex = 0;
+            _itemController.SetSelectedIndex(-1);
             foreach (int id in ids)
             {
                 int oldindex = _items.FindIndex(item => item.Id == id);
@@ -216,7 +217,7 @@ namespace Talrotro.YayControl.Catalog3D
                 int newSelectedIndex = _items.IndexOf(SelectedItem as CatalogItem);
                 if (newSelectedIndex != SelectedIndex)
                 {
-                    SelectedIndex = newSelectedIndex;
+                    SetSelectedIndex(newSelectedIndex);
                     return;
                 }
                 _itemController.SetSelectedIndex(newSelectedIndex);
@@ -626,11 +627,12 @@ namespace Talrotro.YayControl.Catalog3D
         public void PermuteItems(List<int> id_perm) 
         {
             _itemController.SetSelectedIndex(-1);
+            List<CatalogItem> order = new List<CatalogItem>(_items);
             _items.Sort((item1, item2) =>
             {
                 int i1 = id_perm.IndexOf(item1.Id);
                 int i2 = id_perm.IndexOf(item2.Id);
-                if (i1 == -1 && i2 == -1) return _items.IndexOf(item1) - _items.IndexOf(item2);
+                if (i1 == -1 && i2 == -1) return order.IndexOf(item1) - order.IndexOf(item2);
                 if (i1 == -1) return 1;
                 if (i2 == -1) return -1;
                 return i1 - i2;
@@ -748,7 +750,7 @@ namespace Talrotro.YayControl.Catalog3D
                 const double bigzoom = 1.3;
                 // if it's a nearly square image, shrink it by "bigzoom",
                 // otherwise make the tile as large as possible
-                if (aspect < 1.2)
+                if (1.0 / aspect < 1.2)
                 {
                     // tall tile
                     return new ScaleTransform3D(aspect / bigzoom, 1.0 / bigzoom, 1.0);
@@ -863,6 +865,7 @@ namespace Talrotro.YayControl.Catalog3D
             // 3. Translation -> 0.75 (to stick close to an outside corner)
             // 5. RotateTransform -> (item-specific)
             {
+            item.LinkedTransforms.Clear();
             Transform3DGroup t1 = new Transform3DGroup();
             Transform3DGroup t2 = new Transform3DGroup();
             Transform3DGroup t3 = new Transform3DGroup();

@@ -39,7 +39,7 @@ namespace Talrotro.YayControl.Catalog3D
 
             _aspectScale.ScaleX = min + _bump + _boost * (min - 1);
             _aspectScale.ScaleY = min + _bump + _boost * (min - 1);
-            _aspectScale.ScaleZ = _inScale.ScaleZ + _boost;
+            _aspectScale.ScaleZ = _inScale.ScaleZ + _bump + _boost * (_inScale.ScaleZ - 1);
         }
     }
 }

@@ -18,8 +18,8 @@ namespace Talrotro.YayControl
       bgVisualContext.DrawRectangle(Brushes.Black, null, new Rect(
           -5.0,
           -5.0,
-          Width + 10.0,
-          Height + 10.0));
+          YayWidth + 10.0,
+          YayHeight + 10.0));
       bgVisualContext.Close();
       Children.Add(bgVisual);
       this.Visibility = Visibility.Visible;

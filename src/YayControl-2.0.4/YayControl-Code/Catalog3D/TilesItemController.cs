@@ -321,7 +321,7 @@ namespace Talrotro.YayControl.Catalog3D
     /// <returns> True if the double click was on the selected item. </returns>
     public bool HandleMouseDoubleClick(CatalogItem overItem, Point pt)
     {
-      if (overItem == _items[_selectedIndex])
+      if (_selectedIndex >= 0 && overItem == _items[_selectedIndex])
       {
         _isPulsing = true;
         InvalidateLayout();
@@ -669,7 +669,7 @@ namespace Talrotro.YayControl.Catalog3D
 		    if (_isViewportSizeInvalidate || _isZooming || _isFirst)
 		    {
 			    AnimateZPos(item, 0.1, posTime);
-			    AnimateScale(item, xsize, ysize, scaleTime);
+			    AnimateScale(item, scaleToFit, scaleToFit, scaleTime);
 		    }
 
             handlePosAnimCompletion = false;

@@ -150,7 +150,7 @@ namespace Talrotro.YayControl
 		void RenderCapability_TierChanged(object sender, EventArgs e)
 		{
 			HwndSource source = PresentationSource.FromVisual(this) as HwndSource;
-			bool tier1MSRDPSoftwareMode = (RenderCapability.Tier >> 16) < 1 && source.CompositionTarget.RenderMode != RenderMode.SoftwareOnly;
+			bool tier1MSRDPSoftwareMode = (RenderCapability.Tier >> 16) < 1 && (source == null || source.CompositionTarget.RenderMode != RenderMode.SoftwareOnly);
 			Trace.WriteLine("Render tier is " + ((RenderCapability.Tier)).ToString(), "INFO");
 			Degrade = tier1MSRDPSoftwareMode;
 		}
@@ -235,7 +235,8 @@ namespace Talrotro.YayControl
 				_internalController.SetSelectedIndex(SelectedIndex);
 				SelectItemNoEvent(_internalController.GetItemAt(SelectedIndex));
 
-				zeViewport_SizeChanged(this, null);
+				if (PresentationSource.FromVisual(this) != null)
+					zeViewport_SizeChanged(this, null);
 			}
 		}		
 

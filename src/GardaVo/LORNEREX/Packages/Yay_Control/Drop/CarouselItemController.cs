@@ -216,6 +216,7 @@ namespace Talrotro.YayControl.Catalog3D
 			// Scale has gotten smaller (zoomed out)
 			// Need to grow image to avoid becoming blurry
 			if (maxSize < _scale) {
+				_scale = maxSize;
 				EnsureImagesFast();
 			}
 			_scale = maxSize;
