@@ -6,8 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using Talrotro.YayControl.Catalog2D;
-using Trace = System.Diagnostics.Trace;
 
 namespace Talrotro.YayControl.Catalog3D
 {

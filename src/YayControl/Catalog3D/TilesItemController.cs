@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using VisibleDispatcher = System.Windows.Threading.Dispatcher;
 
 namespace Talrotro.YayControl.Catalog3D
 {
@@ -41,7 +40,7 @@ namespace Talrotro.YayControl.Catalog3D
     private Model3D _highlightModel;
     private Model3D _blueBackModel;
     private Model3D _closeButtonModel;
-    private VisibleDispatcher _dispatcher;
+    private Dispatcher _dispatcher;
     private int _scrollRow;
     private bool _isFirst = true;
     private bool _isZoomedIn = false;
@@ -60,7 +59,7 @@ namespace Talrotro.YayControl.Catalog3D
         Model3D highlightModel,
         Model3D blueBackModel,
         Model3D closeButtonModel,
-        VisibleDispatcher dispatcher,
+        Dispatcher dispatcher,
         bool showTitles)
     {
       _selectedIndex = -1;
