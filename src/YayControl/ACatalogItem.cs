@@ -23,71 +23,23 @@ namespace Talrotro.YayControl
 
         public ImageSource ImageSource { get; internal set; }
 
-        private EventHandler _onEnsureImage;
-        public event EventHandler OnEnsureImage {
-            add
-            {
-                EventHandler eventHandler = _onEnsureImage;
-                EventHandler localEventHandler;
-                do
-                {
-                    localEventHandler = eventHandler;
-                    EventHandler eventHandlers = (EventHandler)Delegate.Combine(localEventHandler, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref _onEnsureImage, eventHandlers, localEventHandler);
-                } while (eventHandler != localEventHandler);
-            }
-            remove
-            {
-                EventHandler eventHandler = _onEnsureImage;
-                EventHandler localEventHandler;
-                do
-                {
-                    localEventHandler = eventHandler;
-                    EventHandler eventHandlers = (EventHandler)Delegate.Remove(localEventHandler, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref _onEnsureImage, eventHandlers, localEventHandler);
-                } while (eventHandler != localEventHandler);
-            } 
-        }
+        public event EventHandler OnEnsureImage;
 
         internal void EnsureImage()
         {
-            var eventHandler = _onEnsureImage;
+            var eventHandler = OnEnsureImage;
             if (eventHandler != null)
             {
                 eventHandler(this, EventArgs.Empty);
             }
         }
 
-        private EventHandler _onEnsureImageFast;
-        public event EventHandler OnEnsureImageFast
-        {
-            add
-            {
-                EventHandler eventHandler = _onEnsureImageFast;
-                EventHandler localEventHandler;
-                do
-                {
-                    localEventHandler = eventHandler;
-                    EventHandler eventHandlers = (EventHandler)Delegate.Combine(localEventHandler, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref _onEnsureImageFast, eventHandlers, localEventHandler);
-                } while (eventHandler != localEventHandler);
-            }
-            remove
-            {
-                EventHandler eventHandler = _onEnsureImageFast;
-                EventHandler localEventHandler;
-                do
-                {
-                    localEventHandler = eventHandler;
-                    EventHandler eventHandlers = (EventHandler)Delegate.Remove(localEventHandler, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref _onEnsureImageFast, eventHandlers, localEventHandler);
-                } while (eventHandler != localEventHandler);
-            }
-        }
+        public event EventHandler OnEnsureImageFast;
+
         // used by carousel controller
         internal void EnsureImageFast()
         {
-            var eventHandler = _onEnsureImageFast;
+            var eventHandler = OnEnsureImageFast;
             if (eventHandler != null)
             {
                 eventHandler(this, EventArgs.Empty);
@@ -96,8 +48,8 @@ namespace Talrotro.YayControl
 
         internal void CopyHandlers(ACatalogItem other)
         {
-            _onEnsureImage = other._onEnsureImage;
-            _onEnsureImageFast = other._onEnsureImageFast;
+            OnEnsureImage = other.OnEnsureImage;
+            OnEnsureImageFast = other.OnEnsureImageFast;
         }
 
         internal List<ILinkedTransform> LinkedTransforms { get; set; }
