@@ -15,7 +15,7 @@ namespace Talrotro.YayControl
         internal const int TitleMaxWidth = 100;
         internal const int TitleMaxRows = 2;
         internal const double TitleOffset = 0.02;
-        internal const double TitleExtent = 0.42000000000000004;
+        internal const double TitleExtent = TitleOffset + TitleScale * TitleMaxRows;
 
         public string Title { get; set; }
         public string Description { get; set; }

@@ -908,7 +908,7 @@ namespace Talrotro.YayControl.Catalog2D
             {
                 if (ratio < 1.2)
                 {
-                    return new ScaleTransform(0.7692307692307692, 1 / (ratio * 1.3));
+                    return new ScaleTransform(1 / 1.3, 1 / (ratio * 1.3));
                 }
                 else
                 {
@@ -919,7 +919,7 @@ namespace Talrotro.YayControl.Catalog2D
             {
                 if (1 / ratio < 1.2)
                 {
-                    return new ScaleTransform(ratio / 1.3, 0.7692307692307692);
+                    return new ScaleTransform(ratio / 1.3, 1 / 1.3);
                 }
                 else
                 {
@@ -1213,8 +1213,8 @@ namespace Talrotro.YayControl.Catalog2D
         {
             TitleItem titleItem = CreateTitleItem();
             titleItem.Content.DataContext = aitem.Title;
-            titleItem.Content.MaxWidth = 100;
-            titleItem.Content.MaxHeight = 31.92;
+            titleItem.Content.MaxWidth = ACatalogItem.TitleMaxWidth;
+            titleItem.Content.MaxHeight = ACatalogItem.TitleRowFontHeight * ACatalogItem.TitleMaxRows;
 
             CatalogItem item = aitem as CatalogItem;
             item.TitleItem = titleItem;
@@ -1228,8 +1228,8 @@ namespace Talrotro.YayControl.Catalog2D
                 }
 
                 titleItem.Content.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                titleItem.Scale.ScaleX = 0.2 * titleItem.Content.DesiredSize.Width / 15.96;
-                titleItem.Scale.ScaleY = 0.2 * titleItem.Content.DesiredSize.Height / 15.96;
+                titleItem.Scale.ScaleX = ACatalogItem.TitleScale * titleItem.Content.DesiredSize.Width / ACatalogItem.TitleRowFontHeight;
+                titleItem.Scale.ScaleY = ACatalogItem.TitleScale * titleItem.Content.DesiredSize.Height / ACatalogItem.TitleRowFontHeight;
                 titleItem.IsReady = true;
                 onReady();
             }));

@@ -1161,7 +1161,7 @@ namespace Talrotro.YayControl.Catalog3D
 
 			CatalogItem item = (CatalogItem)aitem;
 			titleItem.Content.DataContext = item.Title;
-			titleItem.Content.MaxWidth = 100;
+			titleItem.Content.MaxWidth = ACatalogItem.TitleMaxWidth;
 			titleItem.Content.MaxHeight = 105.0 * 0.304;
 			item.TitleItem = titleItem;
 
@@ -1172,8 +1172,8 @@ namespace Talrotro.YayControl.Catalog3D
                 {
                     if (item.TitleItem != titleItem) return;
                     titleItem.Content.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                    titleItem.Scale.ScaleX = 0.2 * titleItem.Content.DesiredSize.Width / 15.96;
-                    titleItem.Scale.ScaleY = 0.2 * titleItem.Content.DesiredSize.Height / 15.96;
+                    titleItem.Scale.ScaleX = ACatalogItem.TitleScale * titleItem.Content.DesiredSize.Width / ACatalogItem.TitleRowFontHeight;
+                    titleItem.Scale.ScaleY = ACatalogItem.TitleScale * titleItem.Content.DesiredSize.Height / ACatalogItem.TitleRowFontHeight;
                     titleItem.IsReady = true;
                     onReady();
                 });

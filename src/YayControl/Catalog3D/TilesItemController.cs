@@ -26,8 +26,8 @@ namespace Talrotro.YayControl.Catalog3D
 
     #endregion Constants
 
-    private double TileHorzStep = 1.75;
-    private double TileVertStep = 1.75;
+    private double TileHorzStep = TileHorzStepMin;
+    private double TileVertStep = TileVertStepMin;
     private IList<CatalogItem> _items;
     private double _viewportWidth;
     private double _viewportHeight;
