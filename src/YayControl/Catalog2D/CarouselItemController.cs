@@ -132,14 +132,14 @@ namespace Talrotro.YayControl.Catalog2D
 
             int animateLB = _selectLowerBound - 10;
             int animateUB = _selectUpperBound + 10;
-            double count = -1.5;
-            double ratio = 1.0 / NEIGHBOR_SQUISH;
+            double difference = -1.5;
+            double pitchDifference = 1.0 / NEIGHBOR_SQUISH;
             for (int i = _selectedIndex - 1; i >= 0; i--)
             {
                 bool animate = animateLB < i && i < animateUB;
                 if (animate)
                 {
-                    AnimateXPos(_items[i], count, 1000, false);
+                    AnimateXPos(_items[i], difference, 1000, false);
                     AnimateYRot(_items[i], 20);
                     AnimateScale(_items[i], 1, 1000);
 
@@ -147,25 +147,25 @@ namespace Talrotro.YayControl.Catalog2D
                 }
                 else
                 {
-                    SetXPos(_items[i], count);
+                    SetXPos(_items[i], difference);
                     SetYRot(_items[i], 20);
                     SetScale(_items[i], 1);
 
                     numSets++;
                 }
 
-                count -= ratio;
-                ratio += 0.07;
+                difference -= pitchDifference;
+                pitchDifference += 0.07;
             }
 
-            count = 1.5;
-            ratio = 1.0 / NEIGHBOR_SQUISH;
+            difference = 1.5;
+            pitchDifference = 1.0 / NEIGHBOR_SQUISH;
             for (int i = _selectedIndex + 1; i < _items.Count; i++)
             {
                 bool animate = animateLB < i && i < animateUB;
                 if (animate)
                 {
-                    AnimateXPos(_items[i], count, 1000, false);
+                    AnimateXPos(_items[i], difference, 1000, false);
                     AnimateYRot(_items[i], -20);
                     AnimateScale(_items[i], 1, 1000);
 
@@ -173,15 +173,15 @@ namespace Talrotro.YayControl.Catalog2D
                 }
                 else
                 {
-                    SetXPos(_items[i], count);
+                    SetXPos(_items[i], difference);
                     SetYRot(_items[i], -20);
                     SetScale(_items[i], 1);
 
                     numSets++;
                 }
 
-                count += ratio;
-                ratio += 0.07;
+                difference += pitchDifference;
+                pitchDifference += 0.07;
             }
 
             if (_isFirst)

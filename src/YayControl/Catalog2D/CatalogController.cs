@@ -531,15 +531,15 @@ namespace Talrotro.YayControl.Catalog2D
 
             HitTestResultCallback cb = rawresult =>
                 {
-                    var rayMeshResult = rawresult.VisualHit as DrawingVisual;
-                    if (null != rayMeshResult)
+                    var hitVisual = rawresult.VisualHit as DrawingVisual;
+                    if (null != hitVisual)
                     {
-                        if (rayMeshResult == _closeButtonVisual)
+                        if (hitVisual == _closeButtonVisual)
                         {
                             isClose = true;
                             return HitTestResultBehavior.Stop;
                         }
-                        else if (rayMeshResult == _blueBackVisual)
+                        else if (hitVisual == _blueBackVisual)
                         {
                             hitItem = SelectedItem as CatalogItem;
                             return HitTestResultBehavior.Stop;
@@ -553,13 +553,13 @@ namespace Talrotro.YayControl.Catalog2D
                                     if (item.MainGeometry is DrawingVisual)
                                     {
                                         var dv = item.MainGeometry as DrawingVisual;
-                                        if (dv.Children.Contains(rayMeshResult))
+                                        if (dv.Children.Contains(hitVisual))
                                         {
                                             return true;
                                         }
                                     }
-                                    return item.MainGeometry == rayMeshResult ||
-                                           item.BackGeometry == rayMeshResult;
+                                    return item.MainGeometry == hitVisual ||
+                                           item.BackGeometry == hitVisual;
                                 });
 
                             if (null != hitItem)
@@ -880,12 +880,12 @@ namespace Talrotro.YayControl.Catalog2D
 
             drawingVisual.Transform = tfmGroup;
 
-            var xx = new DrawingVisual();
+            var both = new DrawingVisual();
 
-            xx.Children.Add(imgBackViz);
-            xx.Children.Add(drawingVisual);
+            both.Children.Add(imgBackViz);
+            both.Children.Add(drawingVisual);
 
-            _loadingMainGeom = xx;
+            _loadingMainGeom = both;
         }
 
         public void SetNotAvailImage(ImageSource img)

@@ -65,9 +65,9 @@ namespace Talrotro.YayControl.Catalog2D
     /// </summary>
     private void inScale_Changed(object sender, EventArgs e)
     {
-      double l =  Math.Min(_inScale.ScaleX, _inScale.ScaleY);
-      _aspectScale.ScaleX = l + _bump + _boost * (l - 1.0);
-			_aspectScale.ScaleY = l + _bump + _boost * (l - 1.0); 
+      double min =  Math.Min(_inScale.ScaleX, _inScale.ScaleY);
+      _aspectScale.ScaleX = min + _bump + _boost * (min - 1.0);
+			_aspectScale.ScaleY = min + _bump + _boost * (min - 1.0); 
     }
   }
 }

@@ -475,9 +475,9 @@ namespace Talrotro.YayControl.Catalog3D
         private static ImageSource MakeReflectionImage(ImageSource img)
         {
             BitmapSource buf = img as BitmapSource;
-            int bitsPerPixel = buf.Format.BitsPerPixel / 8;
-            byte[] aimg = new byte[buf.PixelWidth * buf.PixelHeight * bitsPerPixel];
-            int orig_stride = buf.PixelWidth * bitsPerPixel;
+            int bytesPerPixel = buf.Format.BitsPerPixel / 8;
+            byte[] aimg = new byte[buf.PixelWidth * buf.PixelHeight * bytesPerPixel];
+            int orig_stride = buf.PixelWidth * bytesPerPixel;
             buf.CopyPixels(aimg, orig_stride, 0);
 
             int ref_width = buf.PixelWidth / 3; // 1/3rd resolution
@@ -497,14 +497,14 @@ namespace Talrotro.YayControl.Catalog3D
                     int cx = rx * 3;
                     int blendcount = 1;
                     int red, green, blue;
-                    if (bitsPerPixel < 3)
+                    if (bytesPerPixel < 3)
                     {
-                        byte grey = aimg[crow + cx * bitsPerPixel];
+                        byte grey = aimg[crow + cx * bytesPerPixel];
                         red = green = blue = grey;
                     }
                     else
                     {
-                        int crgb = crow + cx * bitsPerPixel;
+                        int crgb = crow + cx * bytesPerPixel;
                         blue = aimg[crgb];
                         green = aimg[crgb + 1];
                         red = aimg[crgb + 2];
@@ -517,16 +517,16 @@ namespace Talrotro.YayControl.Catalog3D
                             blendcount += 1;
                             if (cx > 0)
                             {
-                                srgb -= bitsPerPixel;
+                                srgb -= bytesPerPixel;
                                 blue += aimg[srgb];
                                 green += aimg[srgb + 1];
                                 red += aimg[srgb + 2];
                                 blendcount += 1;
-                                srgb += bitsPerPixel;
+                                srgb += bytesPerPixel;
                             }
                             if (cx < buf.PixelWidth - 1)
                             {
-                                srgb += bitsPerPixel;
+                                srgb += bytesPerPixel;
                                 blue += aimg[srgb];
                                 green += aimg[srgb + 1];
                                 red += aimg[srgb + 2];
@@ -537,16 +537,16 @@ namespace Talrotro.YayControl.Catalog3D
                             int srgb = crgb;
                             if (cx > 0)
                             {
-                                srgb -= bitsPerPixel;
+                                srgb -= bytesPerPixel;
                                 blue += aimg[srgb];
                                 green += aimg[srgb + 1];
                                 red += aimg[srgb + 2];
                                 blendcount += 1;
-                                srgb += bitsPerPixel;
+                                srgb += bytesPerPixel;
                             }
                             if (cx < buf.PixelWidth - 1)
                             {
-                                srgb += bitsPerPixel;
+                                srgb += bytesPerPixel;
                                 blue += aimg[srgb];
                                 green += aimg[srgb + 1];
                                 red += aimg[srgb + 2];
@@ -562,16 +562,16 @@ namespace Talrotro.YayControl.Catalog3D
                             blendcount += 1;
                             if (cx > 0)
                             {
-                                srgb -= bitsPerPixel;
+                                srgb -= bytesPerPixel;
                                 blue += aimg[srgb];
                                 green += aimg[srgb + 1];
                                 red += aimg[srgb + 2];
                                 blendcount += 1;
-                                srgb += bitsPerPixel;
+                                srgb += bytesPerPixel;
                             }
                             if (cx < buf.PixelWidth - 1)
                             {
-                                srgb += bitsPerPixel;
+                                srgb += bytesPerPixel;
                                 blue += aimg[srgb];
                                 green += aimg[srgb + 1];
                                 red += aimg[srgb + 2];

@@ -208,12 +208,12 @@ namespace Talrotro.YayControl.Catalog3D
       }
     }
 
-    public int HandleKeyDown(Key Key)
+    public int HandleKeyDown(Key k)
     {
       // we need layout info
       CalcLayoutParams();
 
-      switch (Key)
+      switch (k)
       {
         case Key.Up:
           int upIndex = _selectedIndex;
@@ -420,12 +420,12 @@ namespace Talrotro.YayControl.Catalog3D
     public int GetLastScrollableIndex()
     {
       CalcLayoutParams();
-      int lrtest = _items.Count / _itemsPerRow;
+      int rows = _items.Count / _itemsPerRow;
       if (_items.Count % _itemsPerRow != 0)
       {
-        lrtest++;
+        rows++;
       }
-      return Math.Max(0, lrtest - _rowsPerPage);
+      return Math.Max(0, rows - _rowsPerPage);
     }
 
     #region Private implementation details.
