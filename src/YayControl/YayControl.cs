@@ -121,7 +121,7 @@ namespace Talrotro.YayControl
             Style closeButtonStyle = (Style)FindResource("CloseButtonStyle");
 
 			_degrade = (RenderCapability.Tier >> 16) < 1;
-			Trace.WriteLine("Render tier is " + ((RenderCapability.Tier>>16)).ToString(), "INFO");
+			Trace.WriteLine("Render tier is " + (RenderCapability.Tier>>16).ToString(), "INFO");
 
 			if ( _degrade )
 			{
@@ -151,7 +151,7 @@ namespace Talrotro.YayControl
 		{
 			HwndSource source = PresentationSource.FromVisual(this) as HwndSource;
 			bool tier1MSRDPSoftwareMode = (RenderCapability.Tier >> 16) < 1 && (source == null || source.CompositionTarget.RenderMode != RenderMode.SoftwareOnly);
-			Trace.WriteLine("Render tier is " + ((RenderCapability.Tier)).ToString(), "INFO");
+			Trace.WriteLine("Render tier is " + RenderCapability.Tier.ToString(), "INFO");
 			Degrade = tier1MSRDPSoftwareMode;
 		}
 

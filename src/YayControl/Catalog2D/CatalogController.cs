@@ -568,7 +568,7 @@ namespace Talrotro.YayControl.Catalog2D
                             }
                         }
                     }
-                    return System.Windows.Media.HitTestResultBehavior.Continue;
+                    return HitTestResultBehavior.Continue;
                 };
 
             VisualTreeHelper.HitTest(view, null, cb, hitParams);
@@ -733,9 +733,7 @@ namespace Talrotro.YayControl.Catalog2D
             _items[index] = item;
             _itemMap[id] = item;
 
-            DrawingVisual viz = PART_Tiles;
-
-            viz.Children.Remove(prevItem.ItemVisual);
+            PART_Tiles.Children.Remove(prevItem.ItemVisual);
 
             if (prevItem.TitleItem != null)
             {
@@ -746,7 +744,7 @@ namespace Talrotro.YayControl.Catalog2D
 
             PopulateItemVisual(item, initialImage);
 
-            viz.Children.Add(item.ItemVisual);
+            PART_Tiles.Children.Add(item.ItemVisual);
 
             if (_itemController != null)
             {
@@ -826,15 +824,14 @@ namespace Talrotro.YayControl.Catalog2D
             }
 
             CatalogItem item = aitem as CatalogItem;
-            DrawingVisual viz = PART_Tiles;
 
             if (item.MainGeometry != null)
             {
-                viz.Children.Remove(item.ItemVisual);
+                PART_Tiles.Children.Remove(item.ItemVisual);
             }
 
             PopulateItemVisual(item, image);
-            viz.Children.Add(item.ItemVisual);
+            PART_Tiles.Children.Add(item.ItemVisual);
 
             if (_itemController != null)
             {
@@ -933,12 +930,9 @@ namespace Talrotro.YayControl.Catalog2D
         /// </summary>
         private Visual CreateLoadingGeometry()
         {
-            ImageSource loadingImg = _loadingImg;
+            Visual imgBackViz = CreateMainGeometry(_loadingImg);
 
-            Visual imgBackViz = CreateMainGeometry(loadingImg);
-
-            ImageSource loadingImgIcon = _loadingImgIcon;
-            Brush brushIcon = CreateMainBrush(loadingImgIcon);
+            Brush brushIcon = CreateMainBrush(_loadingImgIcon);
 
             var drawingVisual = new DrawingVisual();
             DrawingContext dc = drawingVisual.RenderOpen();

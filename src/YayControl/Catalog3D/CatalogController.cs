@@ -466,8 +466,7 @@ namespace Talrotro.YayControl.Catalog3D
             RenderOptions.SetBitmapScalingMode(closeButtonBrush, BitmapScalingMode.HighQuality);
             RenderOptions.SetCachingHint(closeButtonBrush, CachingHint.Cache);
             DiffuseMaterial closeButtonMaterial = new DiffuseMaterial(closeButtonBrush);
-            GeometryModel3D closeButtonGeometry = new GeometryModel3D(GetCloseButtonMesh(), closeButtonMaterial);
-            _closeButtonModel = closeButtonGeometry;
+            _closeButtonModel = new GeometryModel3D(GetCloseButtonMesh(), closeButtonMaterial);
         }
 
         // Every third pixel of every third row is blended with its neighbours
@@ -602,12 +601,11 @@ namespace Talrotro.YayControl.Catalog3D
             int index = _items.IndexOf(previtem);
             _items[index] = citem;
             _itemMap[id] = citem;
-            Model3DGroup model = PART_Tiles;
-            model.Children.Remove(previtem.Model);
+            PART_Tiles.Children.Remove(previtem.Model);
             if (previtem.TitleItem != null) ReleaseTitle(previtem);
             previtem.Dispose();
             PopulateItemModel(citem, initialImage);
-            model.Children.Add(citem.Model);
+            PART_Tiles.Children.Add(citem.Model);
 
 	        if (_itemController != null) 
             {
@@ -646,8 +644,7 @@ namespace Talrotro.YayControl.Catalog3D
             _items.Add(citem);
             _itemMap.Add(citem.Id, citem);
             PopulateItemModel(citem, initialImage);
-            Model3DGroup model = PART_Tiles;
-            model.Children.Add(citem.Model);
+            PART_Tiles.Children.Add(citem.Model);
 
             if (_itemController != null) 
             {
@@ -662,13 +659,12 @@ namespace Talrotro.YayControl.Catalog3D
             if (aitem == null) return;
 
             CatalogItem citem = (CatalogItem)aitem;
-	        Model3DGroup model = PART_Tiles;
 	        if (citem.MainGeometry != null) 
             {
-		        model.Children.Remove(citem.Model);
+		        PART_Tiles.Children.Remove(citem.Model);
 	        }
             PopulateItemModel(citem, image);
-	        model.Children.Add(citem.Model);
+	        PART_Tiles.Children.Add(citem.Model);
 
 	        if (_itemController != null) 
             {
@@ -766,8 +762,7 @@ namespace Talrotro.YayControl.Catalog3D
         private Model3D CreateLoadingGeometry()
         {
             GeometryModel3D backImg = CreateMainGeometry(_loadingImg);
-            ImageSource img = _loadingImgIcon;
-            Material frontMaterial = CreateMainMaterial(img);
+            Material frontMaterial = CreateMainMaterial(_loadingImgIcon);
             GeometryModel3D frontImg = new GeometryModel3D(GetMesh(), frontMaterial);
             ScaleTransform3D scale = new ScaleTransform3D(0.2, 0.2, 1);
             TranslateTransform3D translate = new TranslateTransform3D(0, 0, 0.01);
@@ -1167,7 +1162,7 @@ namespace Talrotro.YayControl.Catalog3D
 
             // We figure out the width after the element is assigned data and content.
             // Otherwise the UIElement is degenerate and has zero size.
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, 
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, 
                 (Action)delegate
                 {
                     if (item.TitleItem != titleItem) return;
