@@ -535,25 +535,25 @@ namespace Talrotro.YayControl.Catalog2D
 			    animTime = selectAnimTime = 200;
             }
 
-            int begIndex = (_scrollRow - 2) * _itemsPerRow;
-            int endIndex = (_scrollRow + _rowsPerPage + 3) * _itemsPerRow;
+            int firstVisibleIndex = (_scrollRow - 2) * _itemsPerRow;
+            int lastVisibleIndex = (_scrollRow + _rowsPerPage + 3) * _itemsPerRow;
             
-            int begIndexTitles = (_scrollRow - _rowsPerPage - 2) * _itemsPerRow;
-            int endIndexTitles = (_scrollRow + _rowsPerPage*2 + 3) * _itemsPerRow;
+            int firstLayoutIndex = (_scrollRow - _rowsPerPage - 2) * _itemsPerRow;
+            int lastLayoutIndex = (_scrollRow + _rowsPerPage*2 + 3) * _itemsPerRow;
                                     
             if (_lastScrollRowStopped != -1)
             {
-                begIndexTitles = Math.Min(begIndexTitles, (_lastScrollRowStopped - _rowsPerPage - 2) * _itemsPerRow);
-                endIndexTitles = Math.Max(endIndexTitles, (_lastScrollRowStopped + _rowsPerPage*2 + 3) * _itemsPerRow);
+                firstLayoutIndex = Math.Min(firstLayoutIndex, (_lastScrollRowStopped - _rowsPerPage - 2) * _itemsPerRow);
+                lastLayoutIndex = Math.Max(lastLayoutIndex, (_lastScrollRowStopped + _rowsPerPage*2 + 3) * _itemsPerRow);
             }
 
-            bool hasHitMinimumIndex = true;
+            bool handlePosAnimCompletion = true;
 
 		    for (int i = 0; i < _items.Count; ++i)
 		    {
                 CatalogItem item = _items[i];
 
-                if (_showTitles && (begIndex <= i) && (i < endIndex))
+                if (_showTitles && (firstVisibleIndex <= i) && (i < lastVisibleIndex))
                 {
                     if  (item.TitleItem == null)
                     {
@@ -577,7 +577,7 @@ namespace Talrotro.YayControl.Catalog2D
 		            double xPos = 0.0; 
                     double yPos = (yScale * scale)  / SCALE_YPOS;
 			                   
-                    AnimateXPos(item, xPos, selectAnimTime, hasHitMinimumIndex);
+                    AnimateXPos(item, xPos, selectAnimTime, handlePosAnimCompletion);
                     AnimateYPos(item, yPos, selectAnimTime);
 
                     if (_isViewportSizeInvalidate || _isZooming || _isFirst)
@@ -585,11 +585,11 @@ namespace Talrotro.YayControl.Catalog2D
                         AnimateScale(item, scale, scale, animTime);
                     }
 
-                    hasHitMinimumIndex = false;
+                    handlePosAnimCompletion = false;
                 }
-                else if ((begIndexTitles <= i) && (i < endIndexTitles))
+                else if ((firstLayoutIndex <= i) && (i < lastLayoutIndex))
                 {
-				    AnimateXPos(item, left, selectAnimTime, hasHitMinimumIndex);
+				    AnimateXPos(item, left, selectAnimTime, handlePosAnimCompletion);
 				    AnimateYPos(item, top, selectAnimTime);
                     
                     if (_isZooming || _isFirst)
@@ -597,7 +597,7 @@ namespace Talrotro.YayControl.Catalog2D
                         AnimateScale(item, 1.0, 1.0, animTime);
                     }
                     
-                    hasHitMinimumIndex = false;
+                    handlePosAnimCompletion = false;
                 }
                 else
                 {
@@ -636,7 +636,7 @@ namespace Talrotro.YayControl.Catalog2D
 			    }
            }
 
-            if (hasHitMinimumIndex)
+            if (handlePosAnimCompletion)
             {
                 if (_isFirst)
                 {

@@ -139,9 +139,9 @@ namespace Talrotro.YayControl.Catalog3D
 			double difference = -1.5;
 			double pitchDifference = 1;
 			for (int i = _selectedIndex - 1; i >= 0; i--) {
-				bool isRecycled = (lowerBound < i && i < upperBound);
+				bool animate = (lowerBound < i && i < upperBound);
 
-				if (isRecycled) {
+				if (animate) {
 					AnimateXPos(_items[i], difference, 1000, false);
 					AnimateYRot(_items[i], 70);
 					AnimateScale(_items[i], 1, 1000);
@@ -161,9 +161,9 @@ namespace Talrotro.YayControl.Catalog3D
 			pitchDifference = 1;
 			difference = 1.5;
 			for (int i = _selectedIndex + 1; i < _items.Count; i++) {
-				bool isRecycled = (lowerBound < i && i < upperBound);
+				bool animate = (lowerBound < i && i < upperBound);
 
-				if (isRecycled) {
+				if (animate) {
 					AnimateXPos(_items[i], difference, 1000, false);
 					AnimateYRot(_items[i], -70);
 					AnimateScale(_items[i], 1, 1000);
